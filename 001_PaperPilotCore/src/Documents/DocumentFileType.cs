@@ -1,0 +1,15 @@
+namespace PaperPilot.Core.Documents;
+
+public enum DocumentFileType
+{
+    /// <summary>
+    /// Unknown is the first member, so it is the default value.
+    /// </summary>
+    Unknown,
+    Pdf,
+    Png,
+    Jpeg,
+    Tiff,
+    PlainText,
+    WordDocument,
+}
