@@ -1,18 +1,9 @@
-using PaperPilot.Contracts.Facts;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PaperPilot.Contracts.Analysis;
-
-public enum LocalModelRuntimeBackend
-{
-    Cpu,
-    Vulkan,
-    Cuda,
-    Metal
-}
 
 public sealed record ModelProfile(
     HardwareProfile HardwareProfile,

@@ -10,5 +10,7 @@ public enum LocalModelRuntimeBackend
     Vulkan,
     Sycl,
     Hip,
-    OpenVino
+    OpenVino,
+    Metal,
+    Auto
 }

@@ -69,3 +69,15 @@ public sealed record OnlineLicenseActivationResult(
         return new OnlineLicenseActivationResult(true, status, Array.Empty<string>(), license);
     }
 }
+
+public sealed record LocalLicenseState(
+    PaperPilotEdition Edition,
+    LocalLicenseSource Source,
+    string Status,
+    string? LicenseId,
+    DateTimeOffset? ExpiresAt);
+
+/// <summary>
+/// Local model packs and automatic processing come with Pro and Business only.
+/// </summary>
+public sealed record EditionCapabilities(PaperPilotEdition Edition, bool LocalModelPacks, bool AutomaticProcessing);
