@@ -1,3 +1,5 @@
+using PaperPilot.Core.Abstractions;
+using PaperPilot.Core.Licensing;
 using PaperPilot.Infrastructure.Database;
 
 namespace PaperPilot.Tests;
@@ -28,4 +30,22 @@ public sealed class TempFolder : IDisposable
     {
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
+}
+
+/// <summary>
+/// A test's own edition service: reports the given edition; activation is not part of these tests.
+/// </summary>
+public sealed class FixedEdition(PaperPilotEdition edition) : IEditionService
+{
+    public Task<LocalLicenseState> GetLicenseAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(new LocalLicenseState(edition, LocalLicenseSource.None, "Test", null, null));
+
+    public Task<EditionCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(new EditionCapabilities(edition, edition != default, edition != default));
+
+    public Task<SignedLicenseActivationResult> ActivateSignedLicenseAsync(string json, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+    public Task<OnlineLicenseActivationResult> ActivateOnlineLicenseAsync(PaperPilotOnlineLicenseActivation activation, CancellationToken cancellationToken) => throw new NotSupportedException();
+
+    public Task SetDevelopmentEditionAsync(PaperPilotEdition value, CancellationToken cancellationToken) => throw new NotSupportedException();
 }
