@@ -26,6 +26,17 @@ public sealed class TempFolder : IDisposable
         return factory;
     }
 
+    /// <summary>
+    /// A file of this repository, such as a stand-in under stubs/.
+    /// </summary>
+    public static string RepositoryFile(string relativePath)
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(folder.FullName, "stubs")))
+            folder = folder.Parent!;
+        return Path.Combine(folder.FullName, relativePath);
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Root, true); } catch (IOException) { }
