@@ -246,7 +246,7 @@ public sealed class PaperPilotRuntime
         await _auditLog.RecordAsync(
             AuditEvent.Create(
                 "MobileCaptureReceived",
-                AuditSeverity.Info,
+                AuditSeverity.Information,
                 "PaperPilot received an encrypted local-network upload from the mobile capture companion.",
                 null,
                 null,

@@ -1,3 +1,4 @@
+using PaperPilot.App.Runtime;
 using PaperPilot.Core.Abstractions;
 using PaperPilot.Core.Licensing;
 using PaperPilot.Infrastructure.Database;
@@ -24,6 +25,13 @@ public sealed class TempFolder : IDisposable
         var factory = new SqliteConnectionFactory(Path.Combine(Root, "data", "paperpilot.db"));
         await new SqliteMigrator(factory).ApplyAsync(default);
         return factory;
+    }
+
+    public async Task<PaperPilotRuntime> RuntimeAsync()
+    {
+        var runtime = new PaperPilotRuntime(Path.Combine(Root, "data", "paperpilot.db"));
+        await runtime.InitializeAsync(default);
+        return runtime;
     }
 
     /// <summary>
