@@ -111,7 +111,7 @@ public sealed class PaperPilotRuntime
     public FolderProcessingService FolderProcessor { get; private set; } = null!;
     public static string DefaultDatabasePath()
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PaperPilot");
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PaperPilot");
         Directory.CreateDirectory(root);
         return Path.Combine(root, "paperpilot.db");
     }

@@ -43,6 +43,7 @@ public sealed class ProcessingJobTests : IDisposable
         var states = (await ProcessAsync(runtime)).Select(result => result.FinalState).Order();
         Assert.Equal([ProcessingJobState.AwaitingReview, ProcessingJobState.AwaitingReview, ProcessingJobState.Duplicate, ProcessingJobState.Ignored], states);
         var review = await runtime.ReviewQueueReader.ListAwaitingReviewAsync(default);
+        Assert.Equal(2, review.Count);
         Assert.Equal(DocumentClass.Report, review.Single(item => item.CurrentFilename == "report.pdf").DocumentClass);
         var invoice = review.Single(item => item.DocumentClass == DocumentClass.Invoice);
         Assert.Equal(("Northwind Energy", 84.20m, "INV-7", "2026-03-05 Northwind Energy Invoice.txt"), (invoice.Organization, invoice.Total, invoice.ReferenceNumber, invoice.SuggestedFilename));
