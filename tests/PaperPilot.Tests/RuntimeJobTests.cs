@@ -79,6 +79,7 @@ public sealed class RuntimeJobTests : IDisposable
         }
         finally
         {
+            Environment.SetEnvironmentVariable("PAPERPILOT_LICENSE_API_URL", null);
             stub.Kill(true);
         }
     }
