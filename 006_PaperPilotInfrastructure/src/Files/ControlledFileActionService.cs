@@ -1,6 +1,5 @@
 using System.Text.Json;
 using PaperPilot.Core.Abstractions;
-using PaperPilot.Core.Files;
 using PaperPilot.Core.Safety;
 
 namespace PaperPilot.Infrastructure.Files;
