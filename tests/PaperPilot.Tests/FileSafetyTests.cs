@@ -116,17 +116,19 @@ public sealed class FileSafetyTests : IDisposable
         Assert.False((await detector.WaitUntilStableAsync(new LocalPath(path + ".gone"), policy, default)).IsStable);
 
         using var stop = new CancellationTokenSource();
-        var writer = Task.Run(async () =>
+        // A thread of its own, so a busy thread pool cannot pause the writes long enough to look stable.
+        var writer = new Thread(() =>
         {
             while (!stop.IsCancellationRequested)
             {
                 File.AppendAllText(path, "more");
-                await Task.Delay(20);
+                Thread.Sleep(20);
             }
         });
+        writer.Start();
         var growing = await detector.WaitUntilStableAsync(new LocalPath(path), policy, default);
         stop.Cancel();
-        await writer;
+        writer.Join();
         Assert.False(growing.IsStable);
         Assert.Contains("still changing", growing.Reason);
     }
