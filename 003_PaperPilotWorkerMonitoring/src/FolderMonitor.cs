@@ -111,8 +111,12 @@ public sealed class FolderMonitor : IDisposable
                 }
 
                 // Removed before enqueueing so an event arriving during the enqueue starts a fresh
-                // debounce cycle rather than being dropped.
-                _pendingEvents.TryRemove(normalizedPath, out _);
+                // debounce cycle rather than being dropped. The removal holds only while the stamp is
+                // still this task's own; an event arriving since the check keeps its stamp and its task.
+                if (!_pendingEvents.TryRemove(KeyValuePair.Create(normalizedPath, eventTime)))
+                {
+                    return;
+                }
 
                 await _processingQueue
                     .EnqueueAsync(
