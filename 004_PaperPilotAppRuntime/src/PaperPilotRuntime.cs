@@ -34,6 +34,7 @@ public sealed class PaperPilotRuntime
     {
         Converters = { new JsonStringEnumConverter() }
     };
+    private static readonly HttpClient ModelPackHttpClient = new();
 
     private readonly SqliteConnectionFactory _connectionFactory;
     private readonly SqliteMigrator _migrator;
@@ -448,6 +449,9 @@ public sealed class PaperPilotRuntime
             }
         }
 
+        // The previous engine is unloaded only once the new one has loaded, so a failed load keeps
+        // it; otherwise its server process would outlive the replacement.
+        await InferenceEngine.UnloadAsync(cancellationToken).ConfigureAwait(false);
         // Non-null here: every path where engine stayed null has already returned.
         InferenceEngine = engine!;
         // The folder processor is rebuilt because CreatePipeline captures InferenceEngine when it
@@ -896,13 +900,13 @@ public sealed class PaperPilotRuntime
     }
 
     /// <summary>
-    /// A new HttpClient per installer, built without the 20-second timeout the licence client uses.
+    /// Every installer shares one HttpClient, built without the 20-second timeout the licence client uses.
     /// </summary>
     private ModelPackInstaller CreateModelPackInstaller()
         => new(
             EditionService,
             SettingStore,
-            new HttpClient(),
+            ModelPackHttpClient,
             DefaultModelPackInstallerOptions(),
             _hardwareDetector);
 
