@@ -155,7 +155,7 @@ public static class Program
                 return Done($"{args[1]} = {await runtime.SettingStore.GetAsync(args[1], ct) ?? "(not set)"}");
             case ("model", null):
                 var model = await runtime.GetLocalModelConfigurationAsync(ct);
-                return Done(string.Join('\n', typeof(Application.Intelligence.LocalModelConfiguration).GetProperties().Select(p => $"{p.Name}: {p.GetValue(model)}")));
+                return Done(string.Join('\n', model.GetType().GetProperties().Select(p => $"{p.Name}: {p.GetValue(model)}")));
             case ("model", "set"):
                 var configuration = await runtime.GetLocalModelConfigurationAsync(ct);
                 foreach (var (key, value) in Options(args, 2))

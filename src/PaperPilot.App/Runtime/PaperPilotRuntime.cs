@@ -178,7 +178,7 @@ public sealed class PaperPilotRuntime
 
     public async Task<string> ExportPrivacyReportAsync(CancellationToken cancellationToken)
     {
-        var roots = await WatchedFolderStore.ListAsync(cancellationToken).ConfigureAwait(false);
+        var watchedFolders = await WatchedFolderStore.ListAsync(cancellationToken).ConfigureAwait(false);
         var destinationRoots = await ApprovedRootStore.ListAsync(cancellationToken).ConfigureAwait(false);
         var modelHealth = await InferenceEngine.GetHealthAsync(cancellationToken).ConfigureAwait(false);
         var ocrHealth = await OcrEngine.GetHealthAsync(cancellationToken).ConfigureAwait(false);
@@ -210,8 +210,8 @@ public sealed class PaperPilotRuntime
         report.AppendLine($"OCR status: {ocrHealth.Status}");
         report.AppendLine();
         report.AppendLine("Watched folders:");
-        foreach (var root in roots)
-            report.AppendLine($"- {root.Path.FullPath}{(root.Enabled ? " enabled" : " disabled")}");
+        foreach (var folder in watchedFolders)
+            report.AppendLine($"- {folder.Path.FullPath}{(folder.Enabled ? " enabled" : " disabled")}");
         report.AppendLine();
         report.AppendLine("Approved destination roots:");
         foreach (var root in destinationRoots)
@@ -283,7 +283,7 @@ public sealed class PaperPilotRuntime
             // extracted locally.
             var options = job.Id == jobId && !string.IsNullOrWhiteSpace(extractedText)
                 ? new DocumentProcessingPipelineOptions(
-                    global::PaperPilot.Core.Safety.FileStabilityPolicy.Default,
+                    FileStabilityPolicy.Default,
                     CleanPreExtractedText(extractedText),
                     "Mobile Capture OCR")
                 : DocumentProcessingPipelineOptions.Default;

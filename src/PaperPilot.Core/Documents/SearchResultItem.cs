@@ -1,5 +1,3 @@
-using PaperPilot.Core.Documents;
-
 namespace PaperPilot.Core.Documents;
 
 /// <summary>
